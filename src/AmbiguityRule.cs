@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Xml.Serialization;
-using ECInterfaces;
 using SilEncConverters40;
 
 namespace SpellingFixer30
