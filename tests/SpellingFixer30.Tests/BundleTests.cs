@@ -99,6 +99,7 @@ namespace SpellingFixer30
 			using (var form = new RuleTraceForm(project, "हँसणा", "हँस"))
 			{
 				var list = Ui.All(form).OfType<CheckedListBox>().Single();
+				// With a handle, unchecking an item can post the button's update.
 				Assert.NotEqual(IntPtr.Zero, form.Handle);
 				Assert.Equal(new[] { "Chandrabindu", "Retroflex n" },
 					list.Items.Cast<string>().Select(item => item.Substring(0, item.IndexOf(':'))));
