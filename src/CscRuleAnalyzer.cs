@@ -961,12 +961,12 @@ namespace SpellingFixer30
 						: "Add the setting " + s.NewDistinction.Name;
 					break;
 				case SuggestionKind.TurnOffRule:
-					s.Heading = s.CorrectionsLost == 0
+					s.Heading = s.CorrectionsLost == 0 && s.WordsNewlyBundled == 0
 						? "The '" + s.DistinctionName + "' setting makes no difference for your data"
 						: "The '" + s.DistinctionName + "' setting finds few of the kinds of mistakes you correct" + part;
 					s.Question = "Turn off the '" + s.DistinctionName + "' setting? " +
 						"(You can turn it back on at any time, and the next analysis will check it again.)";
-					s.Note = s.CorrectionsLost == 0
+					s.Note = s.CorrectionsLost == 0 && s.WordsNewlyBundled == 0
 						? "None of your corrections needed it, and it doesn't put any words together, so " +
 							"turning it off changes nothing (it just makes the list of settings shorter)."
 						: string.Format("It found only {0} of your {1} corrections, but it shows you {2} words to check " +

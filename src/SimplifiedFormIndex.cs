@@ -18,10 +18,11 @@ namespace SpellingFixer30
 
 		public IEnumerable<KeyValuePair<string, SpellFixerWord>> Matches(string simplifiedForm)
 		{
-			// The index rebuilds only when the store's count grows past the count seen at build
-			// time; removals or replaced values leave the count the same or lower and do not
-			// trigger a rebuild.
-			if (_index == null || _map.Count > _countWhenBuilt)
+			// The index rebuilds when the store's count grows past the count seen at build time,
+			// or when a word in the store isn't indexed under its current simplified form (an
+			// added or replaced word, or a changed simplified form, with the count the same).
+			if (_index == null || _map.Count > _countWhenBuilt || _map.Any(kvp => !string.IsNullOrEmpty(kvp.Value?.SimplifiedValue) &&
+				!(_index.TryGetValue(kvp.Value.SimplifiedValue, out var indexed) && indexed.Contains(kvp))))
 			{
 				Rebuild();
 			}
@@ -29,8 +30,8 @@ namespace SpellingFixer30
 			{
 				return Enumerable.Empty<KeyValuePair<string, SpellFixerWord>>();
 			}
-			// Entries are re-checked against the live store, so stale entries from removed or
-			// replaced words are dropped without rebuilding.
+			// Entries are re-checked against the live store, so stale entries from removed words
+			// are dropped without rebuilding.
 			return list
 				.Where(kvp => _map.TryGetValue(kvp.Key, out var currentValue) && currentValue == kvp.Value)
 				.ToList();

@@ -53,21 +53,24 @@ namespace SpellingFixer30
 		}
 
 		[Fact]
-		public void TheIndexDropsRemovedOrReplacedWordsAndRebuildsWhenWordsAreAdded()
+		public void TheIndexFollowsRemovedAddedAndReplacedWords()
 		{
-			SpellFixerWord Word(string value) => new SpellFixerWord { Value = value, SimplifiedValue = "k" };
+			SpellFixerWord Word(string value, string simplified = "k") => new SpellFixerWord { Value = value, SimplifiedValue = simplified };
 			var store = new HashtableStore { ["a"] = Word("a"), ["b"] = Word("b") };
 			var index = new SimplifiedFormIndex(store);
-			string Matches() => string.Join(" ", index.Matches("k").Select(m => m.Key).OrderBy(k => k));
+			string Matches(string simplified = "k") => string.Join(" ", index.Matches(simplified).Select(m => m.Key).OrderBy(k => k));
 			Assert.Equal("a b", Matches());
 
 			store.Remove("a");
-			store["b"] = Word("b");
-			Assert.Equal("", Matches());
+			Assert.Equal("b", Matches());
 
+			// The count stays the same as when the index was built.
 			store["c"] = Word("c");
+			store["b"] = Word("b", "m");
+			Assert.Equal(("c", "b"), (Matches(), Matches("m")));
+
 			store["d"] = Word("d");
-			Assert.Equal("b c d", Matches());
+			Assert.Equal("c d", Matches());
 		}
 
 		[Fact]
