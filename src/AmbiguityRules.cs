@@ -58,7 +58,7 @@ namespace SpellingFixer30
 		/// missingDistinctionNames receives the names of any that are enabled, but not present.
 		/// </summary>
 		public static AmbiguityRules Build(
-			VernScriptSystem sfssp, IEnumerable<string> enabledDistinctionNames,
+			VernScriptSystem scriptSystem, IEnumerable<string> enabledDistinctionNames,
 			out List<string> missingDistinctionNames)
 		{
 			// A null sequence of names is treated as empty, so nothing is built and nothing is
@@ -66,7 +66,7 @@ namespace SpellingFixer30
 			var enabled = new HashSet<string>(enabledDistinctionNames ?? Enumerable.Empty<string>());
 			// A null script system or distinction list yields no rules, and every enabled name is
 			// then reported missing.
-			var distinctions = sfssp?.Distinctions?.DistinctionList ?? new List<Distinction>();
+			var distinctions = scriptSystem?.Distinctions?.DistinctionList ?? new List<Distinction>();
 			// A name counts as missing only if no distinction has exactly that name; the HashSet
 			// reports each such name once, even if it was given more than once.
 			missingDistinctionNames = enabled

@@ -46,7 +46,7 @@ namespace SpellingFixer30
 				throw new ApplicationException("No project (.csf) file in " + projectFolder);
 			_store = CscProjectStore.LoadFromXml(_projectFile);
 			string vssFile = Path.Combine(projectFolder, _store.ScriptSystemName + ".xml");
-			ScriptSystem = VernScriptSystem.LoadVsvXml(IsVernScriptSystemFile(vssFile)
+			ScriptSystem = VernScriptSystem.LoadFromXml(IsVernScriptSystemFile(vssFile)
 				? vssFile : CreateVernacularScriptSystemFileSpec(_store.ScriptSystemName));
 			Transliterator = GetTransliterator(ScriptSystem);
 			_transliterate = CscRuleAnalyzer.CreateBatchTransliterator(Transliterator);

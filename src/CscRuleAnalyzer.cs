@@ -136,7 +136,7 @@ namespace SpellingFixer30
 					? tentative
 					: CscProject.CreateVernacularScriptSystemFileSpec(store.ScriptSystemName);
 			}
-			var vss = VernScriptSystem.LoadVsvXml(vssFilePath);
+			var vss = VernScriptSystem.LoadFromXml(vssFilePath);
 			var cctFile = Directory.GetFiles(projectFolder, "*.cct").FirstOrDefault();
 			var corrections = cctFile != null ? Bad2GoodMap.LoadTable(cctFile).ToList() : new List<KeyValuePair<string, string>>();
 			Func<string, List<SpellFixerWord>> loadList = filename =>
@@ -1059,10 +1059,10 @@ namespace SpellingFixer30
 			List<Distinction> kept = _distinctions.Where(d => (_enabled.Contains(d.Name) && !turnOff.Contains(d.Name)) ||
 				turnOn.Contains(d.Name)).ToList();
 			// New settings come first, then the moved settings, then the rest in their current order.
-			IEnumerable<Distinction> in_order = newSettings.Concat(kept.Where(d => moveFirst.Contains(d.Name)))
+			IEnumerable<Distinction> inOrder = newSettings.Concat(kept.Where(d => moveFirst.Contains(d.Name)))
 				.Concat(kept.Where(d => !moveFirst.Contains(d.Name)));
 			Evaluation currentEval = Evaluate(CurrentDistinctions);
-			Evaluation with = Evaluate(in_order);
+			Evaluation with = Evaluate(inOrder);
 			wordsNewlyBundled = _corpus.Keys.Count(w => GroupSize(with, w) > 1 && GroupSize(currentEval, w) <= 1);
 			return with.NumBundled;
 		}

@@ -17,7 +17,7 @@ namespace SpellingFixer30
 		public ExtraPunctuation ExtraPunctuation { get; set; }
 		public PreprocessDataViaRegex PreprocessDataViaRegex { get; set; }
 
-		public static VernScriptSystem LoadVsvXml(string path)
+		public static VernScriptSystem LoadFromXml(string path)
 		{
 			using (var stream = File.OpenRead(path))
 				return (VernScriptSystem)new XmlSerializer(typeof(VernScriptSystem)).Deserialize(stream);
