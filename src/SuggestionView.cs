@@ -94,8 +94,7 @@ namespace SpellingFixer30
 			_textDetails.BorderStyle = BorderStyle.None;
 			_textDetails.Visible = false;
 
-			// RowDetails is the last row, so the table has 11 rows (0 to 10). The row constants
-			// here must match the row numbers passed to AddRow below.
+			// RowDetails is the last row, so the table has 11 rows (0 to 10).
 			const int count = RowDetails + 1;
 			_layout.RowCount = count;
 			for (var i = 0; i < count; i++)
@@ -111,9 +110,9 @@ namespace SpellingFixer30
 			AddRow(_labelHeading, 1);
 			AddRow(_labelNote, 2);
 			AddRow(_labelExamples, 3);
-			AddRow(_textExamples, 4);
+			AddRow(_textExamples, RowExamples);
 			AddRow(_labelGroups, 5);
-			AddRow(_textGroups, 6);
+			AddRow(_textGroups, RowGroups);
 			AddRow(_labelQuestion, 7);
 			AddRow(panelChoices, 8);
 			AddRow(_linkDetails, 9);
