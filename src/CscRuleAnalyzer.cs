@@ -36,7 +36,7 @@ namespace SpellingFixer30
 		private readonly HashSet<string> _enabled;
 		private readonly bool _compareDoubleChars;
 		private readonly bool _ignoreCase;
-		private readonly System.Globalization.CultureInfo _locale;
+		private readonly CultureInfo _locale;
 		private readonly string[] _ignoreBefore;
 		private readonly string[] _ignoreAfter;
 		private readonly Func<IList<string>, IList<string>> _transliterateBatch;
@@ -58,7 +58,7 @@ namespace SpellingFixer30
 
 		internal CscRuleAnalyzer(string projectName, VernScriptSystem vss,
 			IEnumerable<string> enabledDistinctionNames, bool compareDoubleChars, bool ignoreCase,
-			System.Globalization.CultureInfo locale, Func<IList<string>, IList<string>> transliterateBatch,
+			CultureInfo locale, Func<IList<string>, IList<string>> transliterateBatch,
 			Func<string, string> trim, IEnumerable<KeyValuePair<string, string>> corrections,
 			IEnumerable<SpellFixerWord> knownGoodWords, IEnumerable<SpellFixerWord> wordsToCheck)
 		{
@@ -700,7 +700,7 @@ namespace SpellingFixer30
 				// CorrectionsGained here is the count of corrections found only without the
 				// setting, so a value of 0 or less together with no lost corrections and no
 				// bundles means the setting has no effect at all.
-				if ((a.CorrectionsLost == 0 && a.CorrectionsGained <= 0 && a.WordsNewlyBundled == 0))
+				if (a.CorrectionsLost == 0 && a.CorrectionsGained <= 0 && a.WordsNewlyBundled == 0)
 				{
 					// The setting doesn't change any actual words in this project at all, so turning it off
 					// can't change any results or bundles; the suggestion is just about keeping the list of
@@ -907,7 +907,7 @@ namespace SpellingFixer30
 					VernacularForDiff(_corrections[i][1]), false);
 				if (diffs.Count != 1)
 					continue;
-				string[] pair = new[] { diffs[0][0], diffs[0][1] }.OrderBy(p => p.Length).ThenBy(p => p, StringComparer.Ordinal).ToArray();
+				string[] pair = diffs[0].OrderBy(p => p.Length).ThenBy(p => p, StringComparer.Ordinal).ToArray();
 				string key = ShowPart(pair[0]) + " / " + ShowPart(pair[1]);
 				int c;
 				counts[key] = counts.TryGetValue(key, out c) ? c + 1 : 1;
